@@ -2,23 +2,6 @@ using SDM.Motion.Trajectory;
 
 namespace Plugin.Platform.Trajectory.Services;
 
-/// <summary>
-/// 보간 방식
-/// </summary>
-public enum InterpolationType
-{
-    /// <summary>직선 — 선형 보간</summary>
-    Linear,
-    /// <summary>Catmull-Rom 스플라인</summary>
-    CatmullRom,
-    /// <summary>3차 스플라인</summary>
-    CubicSpline,
-    /// <summary>Akima 스플라인</summary>
-    AkimaSpline,
-    /// <summary>XY 아크 보간</summary>
-    Arc,
-}
-
 /// <summary>보간 설정</summary>
 public class InterpolationSettings
 {

@@ -8,17 +8,17 @@ using System.Windows.Input;
 using Prism.Dialogs;
 using Prism.Events;
 using Prism.Navigation.Regions;
-using BRAVANIA.UI.Foundation.Dialogs;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Core.Events;
-using BRAVANIA.Motion.Abstractions;
-using BRAVANIA.Motion.Trajectory;
+using SDM.UI.Foundation.Dialogs;
+using SDM.Core.Abstractions;
+using SDM.Core.Events;
+using SDM.Motion.Abstractions;
+using SDM.Motion.Trajectory;
 using Plugin.Platform.Trajectory.Services;
-using BRAVANIA.UI.Foundation.Localization;
-using BRAVANIA.UI.Foundation.Mvvm;
-using BRAVANIA.Equipment.Abstractions;
+using SDM.UI.Foundation.Localization;
+using SDM.UI.Foundation.Mvvm;
+using SDM.Equipment.Abstractions;
 using AsyncRelayCommand = CommunityToolkit.Mvvm.Input.AsyncRelayCommand;
-using RelayCommand = BRAVANIA.UI.Foundation.Mvvm.RelayCommand;
+using RelayCommand = SDM.UI.Foundation.Mvvm.RelayCommand;
 
 namespace Plugin.Platform.Trajectory.ViewModels
 {
@@ -280,7 +280,7 @@ namespace Plugin.Platform.Trajectory.ViewModels
             }
         }
 
-        private void ApplyTrajectory(BRAVANIA.Motion.Trajectory.Trajectory trajectory)
+        private void ApplyTrajectory(SDM.Motion.Trajectory.Trajectory trajectory)
         {
             _currentTrajectoryName = trajectory.Name;
             TrajectoryName = trajectory.Name;
@@ -341,7 +341,7 @@ namespace Plugin.Platform.Trajectory.ViewModels
             {
                 if (_trajectoryService != null)
                 {
-                    SaveChanges(service => service.AddTrajectory(new BRAVANIA.Motion.Trajectory.Trajectory
+                    SaveChanges(service => service.AddTrajectory(new SDM.Motion.Trajectory.Trajectory
                     {
                         Name = trajectoryName,
                         AxisCodes = TrajectoryAxisCodes.DefaultCartesian.ToList(),
@@ -473,13 +473,49 @@ namespace Plugin.Platform.Trajectory.ViewModels
         /// <summary>
         /// 示教当前位置
         /// </summary>
-        public Task TeachAsync()
+        public async Task TeachAsync()
         {
             // 示教通常需要用户移动轴到位置后，再读取 CurrentPosition
             _logger?.Info("示教当前位置");
-            return ShowMessageAsync(
+            await ShowMessageAsync(
                 Loc.T("Trajectory.Msg.TeachPrompt", "请移动轴到目标位置后点击确认"),
                 Loc.T("Trajectory.Dlg.Teach", "示教"));
+            await AddCurrentPositionPointAsync();
+        }
+
+        /// <summary>
+        /// 相机示教：以当前轴位置追加一个点
+        /// </summary>
+        public Task<bool> AddCameraTeachPointAsync() => AddCurrentPositionPointAsync();
+
+        /// <summary>
+        /// Appends a point at the current position of the axes that the current trajectory binds
+        /// to x, y and z, resolved through the handle table as playback resolves them.
+        /// </summary>
+        private async Task<bool> AddCurrentPositionPointAsync()
+        {
+            var bindings = ResolveCurrentTrajectory(TrajectoryName)?.AxisBindings;
+            var handles = TrajectoryAxisCodes.DefaultCartesian
+                .Select(code => bindings != null && bindings.TryGetValue(code, out var handleName) && !string.IsNullOrWhiteSpace(handleName) ? handleName : null)
+                .ToArray();
+            if (_hardware == null || handles.Any(handleName => handleName == null))
+            {
+                await ShowWarningAsync(
+                    Loc.T("Trajectory.Msg.TeachAxesUnavailable", "硬件不可用或 X/Y/Z 轴未绑定，无法示教"),
+                    Loc.T("Trajectory.Dlg.Teach", "示教"));
+                return false;
+            }
+
+            CurrentPoints.Add(new TrajectoryPointVm
+            {
+                Index = CurrentPoints.Count,
+                X = _hardware.GetAxis(handles[0]!).CurrentPosition,
+                Y = _hardware.GetAxis(handles[1]!).CurrentPosition,
+                Z = _hardware.GetAxis(handles[2]!).CurrentPosition,
+                Velocity = 100.0,
+                Acceleration = 1000.0,
+            });
+            return true;
         }
 
         public async Task<bool> ImportPointsFromFileAsync()
@@ -501,6 +537,11 @@ namespace Plugin.Platform.Trajectory.ViewModels
             }
 
             return await ImportPointsFromFileAsync(files[0]);
+        }
+
+        public async Task<bool> ImportPointsFromFileAsync(string path)
+        {
+            return await ImportPointsFromLinesAsync(await System.IO.File.ReadAllLinesAsync(path));
         }
 
         public async Task<bool> ImportPointsFromLinesAsync(IEnumerable<string> lines, bool confirmReplace = true)
@@ -760,9 +801,9 @@ namespace Plugin.Platform.Trajectory.ViewModels
         /// <summary>
         /// 根据当前点位构建轨迹
         /// </summary>
-        public BRAVANIA.Motion.Trajectory.Trajectory BuildCurrentTrajectory()
+        public SDM.Motion.Trajectory.Trajectory BuildCurrentTrajectory()
         {
-            var trajectory = new BRAVANIA.Motion.Trajectory.Trajectory
+            var trajectory = new SDM.Motion.Trajectory.Trajectory
             {
                 Name = string.IsNullOrEmpty(TrajectoryName) ? "Untitled" : TrajectoryName,
                 AxisCodes = TrajectoryAxisCodes.DefaultCartesian.ToList(),
@@ -847,7 +888,7 @@ namespace Plugin.Platform.Trajectory.ViewModels
                     ToastNotificationPublisher.PublishToast(
                         _toast,
                         Loc.T("Trajectory.Msg.SaveSuccess", "保存成功"),
-                        BRAVANIA.Core.Abstractions.ToastLevel.Success,
+                        SDM.Core.Abstractions.ToastLevel.Success,
                         3000);
                 }
 
@@ -902,7 +943,7 @@ namespace Plugin.Platform.Trajectory.ViewModels
             }
         }
 
-        private BRAVANIA.Motion.Trajectory.Trajectory? ResolveCurrentTrajectory(string trajectoryName)
+        private SDM.Motion.Trajectory.Trajectory? ResolveCurrentTrajectory(string trajectoryName)
         {
             if (_trajectoryService == null)
             {
