@@ -101,6 +101,8 @@ public class TrajectoryModule : IModule
             ctx.GetService<IEndpointDirectory>()));
         services.AddSingleton<TrajectoryResourceResolver>();
         services.AddSingletonAlias<IResourceResolver, TrajectoryResourceResolver>();
+        services.AddSingleton<TrajectoryResourceProvider>();
+        services.AddSingletonAlias<IResourceProvider, TrajectoryResourceProvider>();
 
         // ---- 设置菜单：轨迹模板 ----
         services.RegisterSettingView(

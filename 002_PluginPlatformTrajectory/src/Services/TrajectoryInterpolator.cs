@@ -19,7 +19,7 @@ internal static class DictionaryExtensions
 /// 5가지 방식: 직선, Catmull-Rom, 3차 스플라인, Akima 스플라인, 아크 보간.
 /// </summary>
 [Singleton]
-public class TrajectoryInterpolator
+public class TrajectoryInterpolator : ITrajectoryInterpolator
 {
     /// <summary>보간 설정에 따라 궤적 포인트를 보간한다</summary>
     public IReadOnlyList<InterpolatedSegment> Interpolate(

@@ -7,7 +7,7 @@ namespace Plugin.Platform.Trajectory.Services;
 /// 3패스 알고리즘: 가속 → 감속 백워드 → 최종 클램프.
 /// </summary>
 [Singleton]
-public class TrapezoidalPlanner
+public class TrapezoidalPlanner : ITrajectoryPlanner
 {
     /// <summary>사다리꼴 프로파일 계획 실행</summary>
     public PlanResult Plan(

@@ -117,7 +117,7 @@ namespace Plugin.Platform.Trajectory.ViewModels
             }
         }
 
-        // BUG-003: 速度倍率绑定
+        // 速度倍率（绑定速度滑块）
         private double _speedPercent = 100;
         public double SpeedPercent
         {
@@ -190,7 +190,7 @@ namespace Plugin.Platform.Trajectory.ViewModels
 
         public TrajectoryPlayer? Player => _player;
 
-        // BUG-002: 命令实体化——由 XAML 命令引用，回调委托给 Execute* 方法
+        // 命令实体化——由 XAML 命令引用，回调委托给 Execute* 方法
         private async Task ExecuteNewAsync()
         {
             if (!await NewTrajectoryAsync())
