@@ -21,6 +21,11 @@ internal sealed class RecordingDialogs : IDialogService
     }
 }
 
+internal sealed class FixedInput(string? answer) : IInputDialogService
+{
+    public string? ShowInput(string message, string title, string defaultValue) => answer;
+}
+
 internal static class Harness
 {
     public static JsonTrajectoryService Store(params SDM.Motion.Trajectory.Trajectory[] trajectories)
