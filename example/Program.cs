@@ -45,11 +45,14 @@ public static class Program
         Loc.Service = container.Resolve<ILocalizationService>();
 
         var participants = container.Resolve<IEnumerable<ISdmRuntimeParticipant>>().ToList();
-        foreach (var participant in participants)
+        // Each phase runs for every participant before the next phase starts.
+        foreach (var phase in new Func<ISdmRuntimeParticipant, CancellationToken, Task>[]
+            { (p, ct) => p.InitializeAsync(ct), (p, ct) => p.StartAsync(ct), (p, ct) => p.OnApplicationReadyAsync(ct) })
         {
-            participant.InitializeAsync(CancellationToken.None).GetAwaiter().GetResult();
-            participant.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
-            participant.OnApplicationReadyAsync(CancellationToken.None).GetAwaiter().GetResult();
+            foreach (var participant in participants)
+            {
+                phase(participant, CancellationToken.None).GetAwaiter().GetResult();
+            }
         }
 
         var app = new Application();
