@@ -31,17 +31,9 @@ public partial class TrajectoryEditDialog : ThemedWindow
         Action pointsChanged,
         Action saved)
     {
-        InitializeComponent();
         _vm = new TrajectoryEditDialogViewModel(viewModel);
         _pointsChanged = pointsChanged;
         _saved = saved;
-
-        DataContext = _vm;
-        dgPoints.ItemsSource = _vm.CurrentPoints;
-        _vm.CurrentPoints.CollectionChanged += CurrentPoints_CollectionChanged;
-        // Unsubscribes on close, so later changes to the points collection no longer reindex or
-        // notify through this window.
-        Closed += (_, _) => _vm.CurrentPoints.CollectionChanged -= CurrentPoints_CollectionChanged;
 
         ImportFileCommand = new AsyncRelayCommand(ImportFileAsync);
         AddPointCommand = new RelayCommand(AddPoint);
@@ -51,6 +43,14 @@ public partial class TrajectoryEditDialog : ThemedWindow
         CameraTeachCommand = new AsyncRelayCommand(CameraTeachAsync);
         SaveCommand = new AsyncRelayCommand(SaveAsync);
         CloseCommand = new RelayCommand(Close);
+        InitializeComponent();
+
+        DataContext = _vm;
+        dgPoints.ItemsSource = _vm.CurrentPoints;
+        _vm.CurrentPoints.CollectionChanged += CurrentPoints_CollectionChanged;
+        // Unsubscribes on close, so later changes to the points collection no longer reindex or
+        // notify through this window.
+        Closed += (_, _) => _vm.CurrentPoints.CollectionChanged -= CurrentPoints_CollectionChanged;
     }
 
     private void CurrentPoints_CollectionChanged(

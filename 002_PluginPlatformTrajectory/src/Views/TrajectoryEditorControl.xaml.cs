@@ -60,14 +60,13 @@ public partial class TrajectoryEditorControl : ThemedUserControl
         TrajectoryInterpolator? interpolator,
         TrapezoidalPlanner? planner)
     {
+        ResetViewCommand = new RelayCommand(_ => ResetView());
+        DryRunCommand = new CommunityToolkit.Mvvm.Input.AsyncRelayCommand(RunDryRunAsync);
         InitializeComponent();
         _vm = viewModel;
         _interpolator = interpolator;
         _planner = planner;
         DataContext = _vm;
-
-        ResetViewCommand = new RelayCommand(_ => ResetView());
-        DryRunCommand = new CommunityToolkit.Mvvm.Input.AsyncRelayCommand(RunDryRunAsync);
 
         // 订阅ViewModel属性变化（用于预览刷新）
         Loaded += OnLoaded;
