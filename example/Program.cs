@@ -3,8 +3,10 @@ using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.Platform.Trajectory;
 using Prism.Dialogs;
+using Prism.Events;
 using Prism.Ioc;
 using SDM.Core.Abstractions;
+using SDM.Core.Events;
 using SDM.Equipment.Abstractions;
 using SDM.Motion.Abstractions;
 using SDM.Motion.Trajectory;
@@ -32,6 +34,8 @@ public static class Program
             .AddSingleton<ITrajectoryService>(new JsonTrajectoryService(storePath))
             .AddSingleton<ILocalizationService, LocalizationService>()
             .AddSingleton<IDialogService, MessageBoxDialogService>()
+            .AddSingleton<IInputDialogService, InputDialogService>()
+            .AddSingleton<IEventAggregator, EventAggregator>()
             .AddSingleton<IFileDialogService, OpenFileDialogService>()
             .AddSingleton<IHardwareHandleTable>(hardware)
             .AddSingleton<IMotionAxisCoordinator>(new SimulatedMotionAxisCoordinator(hardware))
@@ -65,6 +69,9 @@ public static class Program
             Height = 800,
             Content = setting.Factory(container.Services),
         };
+        // The host's toast: each message shows in the window's title.
+        container.Resolve<IEventAggregator>().GetEvent<ToastNotificationEvent>()
+            .Subscribe(toast => window.Dispatcher.Invoke(() => window.Title = toast.Message));
         window.Closed += (_, _) =>
         {
             foreach (var participant in participants)
