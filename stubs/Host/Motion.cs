@@ -1,5 +1,6 @@
 // Stand-in for the host platform's SDM.Motion (not available here): trajectory models, the
-// trajectory store on a JSON file, and simulated axes with a coordinator whose moves set their positions.
+// trajectory store on a JSON file, and simulated axes with a coordinator whose point moves take the time
+// their distance needs.
 using System.IO;
 using System.Text.Json;
 using SDM.Motion.Abstractions;
@@ -49,7 +50,11 @@ namespace SDM.Motion.Abstractions
             : throw new KeyNotFoundException($"Axis handle '{handleName}' is not defined.");
     }
 
-    /// <summary>Moves complete at once: each move sets the positions of the simulated axes.</summary>
+    /// <summary>
+    /// A point move waits the time its straight distance over the bound axes takes at the point's velocity
+    /// times the speed percent (at once when that is zero or below; a cancel ends it with the axes where they
+    /// were), then sets the positions of the simulated axes; a line move sets them at once.
+    /// </summary>
     public sealed class SimulatedMotionAxisCoordinator : IMotionAxisCoordinator
     {
         private readonly IHardwareHandleTable _hardware;
@@ -59,18 +64,24 @@ namespace SDM.Motion.Abstractions
             _hardware = hardware;
         }
 
-        public Task MoveTrajectoryPointAsync(SDM.Motion.Trajectory.Trajectory trajectory, int pointIndex, int speedPercent, CancellationToken ct)
+        public async Task MoveTrajectoryPointAsync(SDM.Motion.Trajectory.Trajectory trajectory, int pointIndex, int speedPercent, CancellationToken ct)
         {
             ct.ThrowIfCancellationRequested();
             var point = trajectory.Points[pointIndex];
-            foreach (var (code, handleName) in trajectory.AxisBindings)
+            var moves = trajectory.AxisBindings
+                .Where(binding => point.AxisPositions.ContainsKey(binding.Key))
+                .Select(binding => (Axis: (SimulatedMotionAxis)_hardware.GetAxis(binding.Value), Position: point.AxisPositions[binding.Key]))
+                .ToList();
+            var distance = Math.Sqrt(moves.Sum(move => Math.Pow(move.Position - move.Axis.CurrentPosition, 2)));
+            var speed = point.Velocity * speedPercent / 100.0;
+            if (speed > 0)
             {
-                if (point.AxisPositions.TryGetValue(code, out var position))
-                {
-                    ((SimulatedMotionAxis)_hardware.GetAxis(handleName)).CurrentPosition = position;
-                }
+                await Task.Delay(TimeSpan.FromSeconds(distance / speed), ct);
             }
-            return Task.CompletedTask;
+            foreach (var (axis, position) in moves)
+            {
+                axis.CurrentPosition = position;
+            }
         }
 
         public Task<bool> LineMoveAsync(IReadOnlyList<IMotionAxis> axes, IReadOnlyList<double> positions, double velocity,
