@@ -54,6 +54,18 @@ public class InterpolationTests
     }
 
     [Theory]
+    [InlineData(InterpolationType.CubicSpline)]
+    [InlineData(InterpolationType.AkimaSpline)]
+    public void SplinesTakeShortPathsWithARepeatedPoint(InterpolationType type)
+    {
+        var segments = Interpolate(type, Points((0, 0, 0), (3, 4, 0), (3, 4, 0), (3, 10, 0)));
+
+        Assert.All(segments, s => Assert.True(double.IsFinite(s.AxisPositions["x"] + s.AxisPositions["y"] + s.PlannedVelocity)));
+        Assert.Equal((3.0, 4.0, 0.0), At(segments[5]));
+        Assert.Equal((3.0, 10.0, 0.0), At(segments[^1]));
+    }
+
+    [Theory]
     [InlineData(false, 5 * Math.PI, 1)]
     [InlineData(true, 15 * Math.PI, -1)]
     public void ArcKeepsTheRadiusAndFollowsTheDirection(bool clockwise, double length, int midYSign)
@@ -94,5 +106,24 @@ public class InterpolationTests
         }
         // 20 mm to reach 200 mm/s in 0.2 s, 60 mm at 200 mm/s, 20 mm to stop in 0.2 s.
         Assert.InRange(plan.EstimatedTimeSec, 0.69, 0.71);
+    }
+
+    [Fact]
+    public void PlannerSlowsDownAheadOfASlowSample()
+    {
+        var segments = Interpolate(InterpolationType.Linear, Points((0, 0, 0), (100, 0, 0)));
+        foreach (var segment in segments)
+        {
+            segment.PlannedVelocity = segment.ArcLength == 50 ? 10 : 0;
+        }
+
+        var v = new TrapezoidalPlanner().Plan(segments, new PlannerSettings { MaxVelocity = 200, MaxAcceleration = 1000 })
+            .Segments.Select(s => s.PlannedVelocity).ToArray();
+
+        Assert.Contains(10.0, v);
+        for (var i = 1; i < v.Length; i++)
+        {
+            Assert.True(Math.Abs(v[i] * v[i] - v[i - 1] * v[i - 1]) / 2 <= 1000 + 1e-6);
+        }
     }
 }

@@ -192,20 +192,26 @@ public class TrajectoryInterpolator : ITrajectoryInterpolator
             return result;
         }
 
+        // A repeated point would repeat its parameter value, so the splines take the first point of
+        // each run of coincident points only. Akima needs five such knots; fewer use the natural spline.
+        var knotIndexes = Enumerable.Range(0, points.Count).Where(i => i == 0 || arcParams[i] > arcParams[i - 1]).ToArray();
+        var knots = knotIndexes.Select(i => arcParams[i]).ToArray();
+        useAkima &= knots.Length >= 5;
+
         var splines = new Dictionary<string, IInterpolation>(StringComparer.OrdinalIgnoreCase);
-        var velocityValues = points.Select(p => p.Velocity).ToArray();
+        var velocityValues = knotIndexes.Select(i => points[i].Velocity).ToArray();
 
         foreach (var axis in axes)
         {
-            double[] vals = points.Select(p => p.AxisPositions.GetValueOrFallback(axis)).ToArray();
+            double[] vals = knotIndexes.Select(i => points[i].AxisPositions.GetValueOrFallback(axis)).ToArray();
             splines[axis] = useAkima
-                ? CubicSpline.InterpolateAkima(arcParams, vals)
-                : CubicSpline.InterpolateNatural(arcParams, vals);
+                ? CubicSpline.InterpolateAkima(knots, vals)
+                : CubicSpline.InterpolateNatural(knots, vals);
         }
 
         var velocitySpline = useAkima
-            ? CubicSpline.InterpolateAkima(arcParams, velocityValues)
-            : CubicSpline.InterpolateNatural(arcParams, velocityValues);
+            ? CubicSpline.InterpolateAkima(knots, velocityValues)
+            : CubicSpline.InterpolateNatural(knots, velocityValues);
 
         int totalSegs = Math.Max(1, (int)Math.Ceiling(totalLength / settings.SegmentLengthMm));
         // There is one global grid over the whole path, so taught points do not have to fall

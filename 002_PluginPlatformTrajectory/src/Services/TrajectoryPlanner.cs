@@ -47,8 +47,8 @@ public class TrapezoidalPlanner : ITrajectoryPlanner
             vForward[i] = Math.Min(vMax, Math.Sqrt(Math.Max(0, vSq)));
 
             double plannedVel = segments[i].PlannedVelocity;
-            // The per-sample planned velocity limits only the forward pass, and values of zero or
-            // below are ignored.
+            // The per-sample planned velocity limits both passes, and values of zero or below are
+            // ignored.
             if (plannedVel > 0) vForward[i] = Math.Min(vForward[i], plannedVel);
         }
 
@@ -63,6 +63,9 @@ public class TrapezoidalPlanner : ITrajectoryPlanner
             // end.
             double vSq = vBackward[i + 1] * vBackward[i + 1] + 2.0 * accel * ds;
             vBackward[i] = Math.Min(vMax, Math.Sqrt(Math.Max(0, vSq)));
+
+            // The cap also holds going backward, so deceleration is planned ahead of a slow sample.
+            if (segments[i].PlannedVelocity > 0) vBackward[i] = Math.Min(vBackward[i], segments[i].PlannedVelocity);
         }
 
         // ── 패스 3: 최종 (순방향/역방향 최소값) + 가속도/시간 계산 ──
