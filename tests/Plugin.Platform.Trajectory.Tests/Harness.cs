@@ -26,6 +26,30 @@ internal sealed class FixedInput(string? answer) : IInputDialogService
     public string? ShowInput(string message, string title, string defaultValue) => answer;
 }
 
+/// <summary>Runs posted work one item at a time on its own thread, as a UI thread does.</summary>
+internal sealed class SingleThreadContext : SynchronizationContext
+{
+    private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback Work, object? State)> _queue = new();
+
+    public SingleThreadContext()
+    {
+        new Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (var (work, state) in _queue.GetConsumingEnumerable()) work(state);
+        }) { IsBackground = true }.Start();
+    }
+
+    public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+    public Task Run(Action action)
+    {
+        var done = new TaskCompletionSource();
+        Post(_ => { action(); done.SetResult(); }, null);
+        return done.Task;
+    }
+}
+
 internal static class Harness
 {
     public static JsonTrajectoryService Store(params SDM.Motion.Trajectory.Trajectory[] trajectories)

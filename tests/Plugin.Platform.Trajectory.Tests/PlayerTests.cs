@@ -76,17 +76,21 @@ public class PlayerTests
             if (e.CurrentIndex == 1)
             {
                 editor.PauseCommand.Execute(null);
-                paused.SetResult();
+                paused.TrySetResult();
             }
         };
 
-        var run = ((IAsyncRelayCommand)editor.RunCommand).ExecuteAsync(null);
+        // Started on a UI thread, which the pause must leave free to resume.
+        var ui = new SingleThreadContext();
+        var run = Task.CompletedTask;
+        await ui.Run(() => run = ((IAsyncRelayCommand)editor.RunCommand).ExecuteAsync(null));
         await paused.Task;
         await Task.Delay(400);
+        await editor.Player!.PlayAsync(Harness.Bound("Other", (0, 0, 0), (1, 1, 1)));
 
         Assert.Equal((PlaybackState.Paused, 1), (editor.Player!.State, editor.Player.CurrentIndex));
         Assert.False(run.IsCompleted);
-        editor.PauseCommand.Execute(null);
+        Assert.True(ui.Run(() => editor.PauseCommand.Execute(null)).Wait(2000));
         await run;
         Assert.Equal(PlaybackState.Stopped, editor.Player!.State);
     }
@@ -108,6 +112,30 @@ public class PlayerTests
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => player.PlayAsync(Harness.Bound("Weld", (1, 2, 3), (4, 5, 6), (7, 8, 9))));
 
         Assert.Equal((0, 1, PlaybackState.Stopped), (completed, player.CurrentIndex, player.State));
+    }
+
+    [Fact]
+    public async Task StopThenPlayAgainLeavesTheNewPlaybackInCharge()
+    {
+        var player = Player();
+        var trajectory = Harness.Bound("Weld", (1, 2, 3), (4, 5, 6), (7, 8, 9));
+        Task? second = null;
+        player.ProgressChanged += (_, e) =>
+        {
+            if (e.CurrentIndex == 1 && second is null)
+            {
+                player.Stop();
+                second = player.PlayAsync(trajectory);
+            }
+        };
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => player.PlayAsync(trajectory));
+
+        Assert.Equal(PlaybackState.Playing, player.State);
+        player.Pause();
+        Assert.Equal(PlaybackState.Paused, player.State);
+        player.Resume();
+        await second!;
     }
 
     [Theory]

@@ -80,9 +80,8 @@ public class TrajectoryPlayer
         SDM.Motion.Trajectory.Trajectory trajectory,
         CancellationToken ct = default)
     {
-        // Only Playing is rejected, so a call made while Paused starts a new run over the paused
-        // one and reuses the shared pause event and state.
-        if (_state == PlaybackState.Playing)
+        // A paused run is still in playback, so a call made while Paused is rejected as well.
+        if (_state != PlaybackState.Stopped)
         {
             _logger.Warn("已在回放中");
             return;
@@ -92,8 +91,8 @@ public class TrajectoryPlayer
         _currentIndex = 0;
         _state = PlaybackState.Playing;
         // The linked source lets both the caller's token and Stop end the run; it is replaced on
-        // every start, so Stop only cancels the most recent playback.
-        _stopCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        // every start, so Stop only cancels the most recent playback, and this run keeps its own.
+        var stopCts = _stopCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         _pauseEvent.Set();
 
         _logger.Info($"开始回放轨迹: {trajectory.Name}, 共 {trajectory.Points.Count} 个点");
@@ -107,10 +106,10 @@ public class TrajectoryPlayer
         {
             for (var i = 0; i < trajectory.Points.Count; i++)
             {
-                _stopCts.Token.ThrowIfCancellationRequested();
-                // Pause blocks this worker thread rather than awaiting; Stop sets the event as
+                stopCts.Token.ThrowIfCancellationRequested();
+                // Pause blocks a pool thread, never the caller's (UI) thread; Stop sets the event as
                 // well as cancelling, so a paused loop wakes and then throws on the linked token.
-                _pauseEvent.Wait(_stopCts.Token);
+                await Task.Run(() => _pauseEvent.Wait(stopCts.Token));
                 _currentIndex = i;
 
                 var point = trajectory.Points[i];
@@ -125,24 +124,24 @@ public class TrajectoryPlayer
                 });
 
                 // IO前置操作
-                ExecuteIoActions(point.IoActions, "Before", _stopCts.Token);
+                ExecuteIoActions(point.IoActions, "Before", stopCts.Token);
 
                 // 运动到目标点
-                await ExecuteMotionAsync(point, _stopCts.Token);
+                await ExecuteMotionAsync(point, stopCts.Token);
 
                 // IO后置操作
-                ExecuteIoActions(point.IoActions, "After", _stopCts.Token);
+                ExecuteIoActions(point.IoActions, "After", stopCts.Token);
 
                 // 等待
                 if (point.WaitTimeMs > 0)
                 {
-                    await Task.Delay(point.WaitTimeMs, _stopCts.Token);
+                    await Task.Delay(point.WaitTimeMs, stopCts.Token);
                 }
             }
 
             // Checks cancellation after the last point so that a Stop arriving during the final
             // wait or move ends as cancelled and never raises PlaybackCompleted.
-            _stopCts.Token.ThrowIfCancellationRequested();
+            stopCts.Token.ThrowIfCancellationRequested();
             _state = PlaybackState.Stopped;
             _logger.Info($"轨迹回放完成: {trajectory.Name}");
             PlaybackCompleted?.Invoke(this, EventArgs.Empty);
@@ -159,9 +158,10 @@ public class TrajectoryPlayer
         }
         finally
         {
-            // Runs on every exit path, including the early-return guard's absence of work; state
-            // is Stopped after completion, cancellation or failure.
-            _state = PlaybackState.Stopped;
+            // Runs on every exit path; state is Stopped after completion, cancellation or failure,
+            // unless a newer playback has started since a Stop.
+            if (_stopCts == stopCts) { _state = PlaybackState.Stopped; _stopCts = null; }
+            stopCts.Dispose();
         }
     }
 
@@ -176,7 +176,7 @@ public class TrajectoryPlayer
         PlannerSettings? plannerSettings = null,
         CancellationToken ct = default)
     {
-        if (_state == PlaybackState.Playing)
+        if (_state != PlaybackState.Stopped)
         {
             _logger.Warn("已在回放中");
             return;
@@ -209,7 +209,7 @@ public class TrajectoryPlayer
         _trajectory = trajectory;
         _currentIndex = 0;
         _state = PlaybackState.Playing;
-        _stopCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var stopCts = _stopCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         _pauseEvent.Set();
 
         _logger.Info($"开始插补回放: {trajectory.Name}, {planResult.Segments.Count} 微段, " +
@@ -224,8 +224,8 @@ public class TrajectoryPlayer
         {
             for (var i = 0; i < planResult.Segments.Count; i++)
             {
-                _stopCts.Token.ThrowIfCancellationRequested();
-                _pauseEvent.Wait(_stopCts.Token);
+                stopCts.Token.ThrowIfCancellationRequested();
+                await Task.Run(() => _pauseEvent.Wait(stopCts.Token));
                 _currentIndex = i;
 
                 var seg = planResult.Segments[i];
@@ -241,10 +241,10 @@ public class TrajectoryPlayer
                     });
                 }
 
-                await ExecuteSegmentMotionAsync(seg, _stopCts.Token);
+                await ExecuteSegmentMotionAsync(seg, stopCts.Token);
             }
 
-            _stopCts.Token.ThrowIfCancellationRequested();
+            stopCts.Token.ThrowIfCancellationRequested();
             _state = PlaybackState.Stopped;
             _logger.Info($"插补回放完成: {trajectory.Name}");
             PlaybackCompleted?.Invoke(this, EventArgs.Empty);
@@ -261,7 +261,8 @@ public class TrajectoryPlayer
         }
         finally
         {
-            _state = PlaybackState.Stopped;
+            if (_stopCts == stopCts) { _state = PlaybackState.Stopped; _stopCts = null; }
+            stopCts.Dispose();
         }
     }
 
