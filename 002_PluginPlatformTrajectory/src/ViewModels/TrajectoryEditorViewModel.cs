@@ -933,8 +933,8 @@ namespace Plugin.Platform.Trajectory.ViewModels
 
                 foreach (var item in previous)
                 {
-                    service.UpdateTrajectory(item.Trajectory);
-                    // ModifiedAt is set again after UpdateTrajectory, so the restored entries keep
+                    service.AddTrajectory(item.Trajectory);
+                    // ModifiedAt is set again after AddTrajectory, so the restored entries keep
                     // the timestamps they had before the rollback.
                     item.Trajectory.ModifiedAt = item.ModifiedAt;
                 }

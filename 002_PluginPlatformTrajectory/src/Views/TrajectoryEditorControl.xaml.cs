@@ -540,11 +540,10 @@ public partial class TrajectoryEditorControl : ThemedUserControl
             if (args.CurrentPoint != null)
             {
                 var cartesianAxes = SDM.Motion.Trajectory.TrajectoryAxisCodes.DefaultCartesian;
-                // Fallback values 0, 1 and 2 are used when an axis is missing from the current
-                // point.
+                // An axis missing from the current point reads as 0.
                 var x = args.CurrentPoint.GetPosition(cartesianAxes[0], 0d);
-                var y = args.CurrentPoint.GetPosition(cartesianAxes[1], 1d);
-                var z = args.CurrentPoint.GetPosition(cartesianAxes[2], 2d);
+                var y = args.CurrentPoint.GetPosition(cartesianAxes[1], 0d);
+                var z = args.CurrentPoint.GetPosition(cartesianAxes[2], 0d);
                 UpdatePositionMarker(x, y, z);
             }
 
