@@ -30,8 +30,7 @@ namespace HelixToolkit.Wpf
 
             try
             {
-                // Any parse failure jumps to the catch below, so meshes completed before the bad
-                // line are kept and the rest are dropped.
+                // Any parse failure is rethrown by the catch below, so no partial model is returned.
                 while (true)
                 {
                     string ligne = sr.ReadLine();
@@ -70,6 +69,7 @@ namespace HelixToolkit.Wpf
             }
             catch (Exception)
             {
+                throw;
             }
 
             sr.Close();
