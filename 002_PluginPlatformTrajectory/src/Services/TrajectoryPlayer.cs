@@ -107,9 +107,9 @@ public class TrajectoryPlayer
             for (var i = 0; i < trajectory.Points.Count; i++)
             {
                 stopCts.Token.ThrowIfCancellationRequested();
-                // Pause blocks a pool thread, never the caller's (UI) thread; Stop sets the event as
-                // well as cancelling, so a paused loop wakes and then throws on the linked token.
-                await Task.Run(() => _pauseEvent.Wait(stopCts.Token));
+                // Only a paused run waits, on a pool thread, never the caller's (UI) thread; Stop
+                // sets the event as well as cancelling, so a paused loop wakes and then throws.
+                if (!_pauseEvent.IsSet) await Task.Run(() => _pauseEvent.Wait(stopCts.Token));
                 _currentIndex = i;
 
                 var point = trajectory.Points[i];
@@ -225,7 +225,7 @@ public class TrajectoryPlayer
             for (var i = 0; i < planResult.Segments.Count; i++)
             {
                 stopCts.Token.ThrowIfCancellationRequested();
-                await Task.Run(() => _pauseEvent.Wait(stopCts.Token));
+                if (!_pauseEvent.IsSet) await Task.Run(() => _pauseEvent.Wait(stopCts.Token));
                 _currentIndex = i;
 
                 var seg = planResult.Segments[i];
