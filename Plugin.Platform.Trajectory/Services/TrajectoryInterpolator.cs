@@ -57,7 +57,7 @@ public class TrajectoryInterpolator : ITrajectoryInterpolator
         {
             var p0 = points[i];
             var p1 = points[i + 1];
-            var axes = GetCommonAxes(p0, p1);
+            var axes = GetAxisUnion(p0, p1);
             double dist = EuclideanDistance(p0, p1, axes);
 
             // Coincident points emit one sample at the current cumulative length, so the output
@@ -253,7 +253,7 @@ public class TrajectoryInterpolator : ITrajectoryInterpolator
             // rather than blending it.
             if (p1.ArcParams == null)
             {
-                var axes = GetCommonAxes(p0, p1);
+                var axes = GetAxisUnion(p0, p1);
                 double dist = EuclideanDistance(p0, p1, axes);
                 int steps = Math.Max(1, (int)Math.Ceiling(dist / settings.SegmentLengthMm));
                 for (int s = 0; s <= steps; s++)
@@ -310,8 +310,8 @@ public class TrajectoryInterpolator : ITrajectoryInterpolator
 
                 double cumLen = s == 0 ? 0.0 : arcLen / arcSteps;
                 cumLength += cumLen;
-                double vel2 = p0.Velocity + (p1.Velocity - p0.Velocity) * t;
-                result.Add(MakeSegment(pos, cumLength, vel2, i));
+                double vel = p0.Velocity + (p1.Velocity - p0.Velocity) * t;
+                result.Add(MakeSegment(pos, cumLength, vel, i));
             }
         }
 
@@ -333,9 +333,9 @@ public class TrajectoryInterpolator : ITrajectoryInterpolator
         };
 
     /// <summary>
-    /// Despite the name, this is the union of both key sets, sorted case-insensitively.
+    /// The union of both key sets, sorted case-insensitively.
     /// </summary>
-    internal static string[] GetCommonAxes(TrajectoryPoint a, TrajectoryPoint b)
+    internal static string[] GetAxisUnion(TrajectoryPoint a, TrajectoryPoint b)
         => a.AxisPositions.Keys.Union(b.AxisPositions.Keys, StringComparer.OrdinalIgnoreCase).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToArray();
 
     internal static string[] GetAllAxes(IReadOnlyList<TrajectoryPoint> points)

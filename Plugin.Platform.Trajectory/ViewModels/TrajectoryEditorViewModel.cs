@@ -982,7 +982,7 @@ namespace Plugin.Platform.Trajectory.ViewModels
             // never drive the axes at once and stale progress events stop reaching the view.
             StopPlayback();
 
-            var points = BuildCurrentTrajectory();
+            var trajectory = BuildCurrentTrajectory();
 
             _player = new TrajectoryPlayer(_logger, _hardware, _axisCoordinator, _interpolator, _planner, _endpoints);
             _player.SpeedOverride = speedPercent;
@@ -990,12 +990,12 @@ namespace Plugin.Platform.Trajectory.ViewModels
             _player.PlaybackCompleted += OnPlayerCompleted;
             _playbackCts = new CancellationTokenSource();
 
-            _logger?.Info($"开始运行轨迹 '{points.Name}', 速度倍率: {speedPercent}%, 点数: {points.Points.Count}");
+            _logger?.Info($"开始运行轨迹 '{trajectory.Name}', 速度倍率: {speedPercent}%, 点数: {trajectory.Points.Count}");
             PlaybackStarted?.Invoke(this, EventArgs.Empty);
 
             try
             {
-                await _player.PlayAsync(points, _playbackCts.Token);
+                await _player.PlayAsync(trajectory, _playbackCts.Token);
             }
             catch (OperationCanceledException)
             {

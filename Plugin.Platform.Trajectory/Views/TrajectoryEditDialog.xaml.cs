@@ -120,7 +120,7 @@ public partial class TrajectoryEditDialog : ThemedWindow
         dgPoints.SelectionController?.CurrentCellManager.EndEdit(true);
     }
 
-    private void dgPoints_CellEditEnding(object? sender, CurrentCellEndEditEventArgs e)
+    private void dgPoints_CurrentCellEndEdit(object? sender, CurrentCellEndEditEventArgs e)
     {
         // Deferred at Background priority because this event fires before the grid writes the
         // edited value back to the item.
