@@ -86,8 +86,7 @@ public class TrajectoryInterpolator : ITrajectoryInterpolator
                 double vel = p0.Velocity + (p1.Velocity - p0.Velocity) * t;
                 // The first sample adds no length and each later sample adds dist / steps, so
                 // cumulative length grows by exactly dist per segment.
-                double cumLen = s == 0 ? 0.0 : dist / steps;
-                cumLength += cumLen;
+                cumLength += s == 0 ? 0.0 : dist / steps;
                 result.Add(MakeSegment(pos, cumLength, vel, i));
             }
         }
@@ -144,8 +143,7 @@ public class TrajectoryInterpolator : ITrajectoryInterpolator
                 // distance, because the curve is longer than p1 to p2.
                 if (s > 0)
                 {
-                    var seg = result[^1];
-                    cumLength += EuclideanDistanceDict(seg.AxisPositions, pos, axes);
+                    cumLength += EuclideanDistanceDict(result[^1].AxisPositions, pos, axes);
                 }
 
                 result.Add(MakeSegment(pos, cumLength, vel, i));
@@ -262,8 +260,7 @@ public class TrajectoryInterpolator : ITrajectoryInterpolator
                     var pos = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
                     foreach (var axis in axes)
                         pos[axis] = p0.AxisPositions.GetValueOrFallback(axis) * (1 - t) + p1.AxisPositions.GetValueOrFallback(axis) * t;
-                    double cumLen = s == 0 ? 0.0 : dist / steps;
-                    cumLength += cumLen;
+                    cumLength += s == 0 ? 0.0 : dist / steps;
                     result.Add(MakeSegment(pos, cumLength, p0.Velocity, i));
                 }
                 continue;
@@ -308,8 +305,7 @@ public class TrajectoryInterpolator : ITrajectoryInterpolator
                     ["z"] = startZ + (endZ - startZ) * t,
                 };
 
-                double cumLen = s == 0 ? 0.0 : arcLen / arcSteps;
-                cumLength += cumLen;
+                cumLength += s == 0 ? 0.0 : arcLen / arcSteps;
                 double vel = p0.Velocity + (p1.Velocity - p0.Velocity) * t;
                 result.Add(MakeSegment(pos, cumLength, vel, i));
             }

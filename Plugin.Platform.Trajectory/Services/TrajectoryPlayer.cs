@@ -20,7 +20,7 @@ public class TrajectoryPlayer
     private readonly IHardwareHandleTable? _hardware;
     private readonly SDM.Equipment.Abstractions.IEndpointDirectory? _endpoints;
     private readonly IMotionAxisCoordinator? _axisCoordinator;
-    private readonly Services.TrajectoryInterpolator? _interpolator;
+    private readonly TrajectoryInterpolator? _interpolator;
     private readonly TrapezoidalPlanner? _planner;
     private readonly ILogService _logger;
     private SDM.Motion.Trajectory.Trajectory? _trajectory;

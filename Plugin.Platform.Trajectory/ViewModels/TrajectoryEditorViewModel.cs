@@ -462,11 +462,10 @@ namespace Plugin.Platform.Trajectory.ViewModels
         public Task NotifyDryRunFailedAsync(string message)
         {
             _logger?.Error("DryRun 失败: " + message);
-            string text = string.Format(
-                Loc.T("Trajectory.Msg.DryRunFailedFormat", "DryRun 失败: {0}"),
-                message);
             return ShowErrorAsync(
-                text,
+                string.Format(
+                    Loc.T("Trajectory.Msg.DryRunFailedFormat", "DryRun 失败: {0}"),
+                    message),
                 Loc.T("Trajectory.Dlg.Error", "错误"));
         }
 
@@ -888,7 +887,7 @@ namespace Plugin.Platform.Trajectory.ViewModels
                     ToastNotificationPublisher.PublishToast(
                         _toast,
                         Loc.T("Trajectory.Msg.SaveSuccess", "保存成功"),
-                        SDM.Core.Abstractions.ToastLevel.Success,
+                        ToastLevel.Success,
                         3000);
                 }
 

@@ -148,12 +148,12 @@ public partial class TrajectoryEditorControl : ThemedUserControl
     /// <summary>
     /// 重置视角命令
     /// </summary>
-    public System.Windows.Input.ICommand ResetViewCommand { get; }
+    public ICommand ResetViewCommand { get; }
 
     /// <summary>
     /// 执行预计算命令（公开属性用于XAML）
     /// </summary>
-    public System.Windows.Input.ICommand DryRunCommand { get; }
+    public ICommand DryRunCommand { get; }
 
     #region 预览更新
 
@@ -286,7 +286,7 @@ public partial class TrajectoryEditorControl : ThemedUserControl
                 Point2 = pt2,
                 Diameter = 1.2,
                 HeadLength = Math.Min(6, dist * 0.25),
-                Fill = new SolidColorBrush(Color.FromArgb(180, (byte)100, 180, 255)),
+                Fill = new SolidColorBrush(Color.FromArgb(180, 100, 180, 255)),
                 ThetaDiv = 8,
             };
             viewport3D.Children.Add(arrow);
