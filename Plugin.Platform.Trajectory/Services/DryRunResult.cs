@@ -20,7 +20,7 @@ public class DryRunResult
     /// <summary>최대 속도 (mm/s)</summary>
     public double MaxVelocity { get; set; }
 
-    /// <summary>포인트 수</summary>
+    /// <summary>보간 세그먼트 수</summary>
     public int SegmentCount { get; set; }
 
     /// <summary>성공 여부</summary>

@@ -27,7 +27,6 @@ public class TrajectoryPlayer
     private int _currentIndex;
     private CancellationTokenSource? _stopCts;
 
-    // 实例字段（非 static）— 每个 TrajectoryPlayer 独立状态，符合 DI 原则
     private PlaybackState _state = PlaybackState.Stopped;
     private int _speedOverride = 100;
     private readonly ManualResetEventSlim _pauseEvent = new(true);

@@ -424,8 +424,8 @@ namespace Plugin.Platform.Trajectory.ViewModels
 
             var controlPoints = CurrentPointsToTrajectoryPoints();
             // Interpolates with a 1 mm segment length and plans with fixed limits of 200 mm/s and
-            // 1000 mm/s², starting and ending at rest. Per-point velocities do not limit this
-            // estimate.
+            // 1000 mm/s², starting and ending at rest. The points' velocities still cap the
+            // planned speed of each sample.
             var segments = _interpolator.Interpolate(controlPoints, new InterpolationSettings
             {
                 Type = InterpolationType.CatmullRom,

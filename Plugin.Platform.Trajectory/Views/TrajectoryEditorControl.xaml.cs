@@ -20,7 +20,7 @@ namespace Plugin.Platform.Trajectory.Views;
 /// 轨迹示教 UserControl
 /// 
 /// 包含：
-/// 1. 真实工作流：入口→列表→HelixToolkit实时预览（点+曲线）
+/// 1. 入口→列表→HelixToolkit实时预览（点+曲线）
 /// 2. 实时速度可视化路径（蓝→绿→红渐变）
 /// 3. HelixToolkit 实时预览
 /// 4. DryRun 预计算
@@ -315,7 +315,7 @@ public partial class TrajectoryEditorControl : ThemedUserControl
     private static readonly Color VelocityHigh = Color.FromRgb(255, 80, 0);   // 红
 
     /// <summary>
-    /// 绘制插补路径（核心增强）- 支持速度颜色渐变
+    /// 绘制插补路径 - 支持速度颜色渐变
     /// </summary>
     private void DrawInterpolatedPath()
     {
@@ -437,7 +437,7 @@ public partial class TrajectoryEditorControl : ThemedUserControl
 
     #endregion
 
-    #region 真实工作流命令
+    #region 视图命令
 
     /// <summary>
     /// 重置视角
