@@ -28,48 +28,41 @@ namespace HelixToolkit.Wpf
             string normals = "";
             string positions = "";
 
-            try
+            // Any parse failure propagates to the caller, so no partial model is returned.
+            while (true)
             {
-                // Any parse failure is rethrown by the catch below, so no partial model is returned.
-                while (true)
+                string ligne = sr.ReadLine();
+                if (ligne == null) break;
+
+                if (ligne.StartsWith("<Face triangles=\""))
                 {
-                    string ligne = sr.ReadLine();
-                    if (ligne == null) break;
-
-                    if (ligne.StartsWith("<Face triangles=\""))
-                    {
-                        triangles = ligne.Remove(0, "<Face triangles=\"".Length);
-                        // The closing marker must be a space, quote, space, slash and bracket
-                        // exactly; otherwise IndexOf returns -1 and Remove throws.
-                        triangles = triangles.Remove(triangles.IndexOf(" \" />", StringComparison.Ordinal));
-                    }
-
-                    if (ligne.StartsWith("<Positions>"))
-                    {
-                        positions = ligne.Remove(0, "<Positions>".Length);
-                        positions = positions.Remove(positions.IndexOf(" </Positions>", StringComparison.Ordinal));
-                    }
-
-
-                    // The Normals line ends a mesh, so it must come after its Face and Positions
-                    // lines; otherwise the values left from the previous mesh are reused.
-                    if (ligne.StartsWith("<Normals>"))
-                    {
-                        normals = ligne.Remove(0, "<Normals>".Length);
-                        normals = normals.Remove(normals.IndexOf(" </Normals>", StringComparison.Ordinal));
-
-                        MeshGeometry3D merged = ReadGeometry3D(triangles, positions, normals);
-
-                        // Front faces get the white material and back faces get the second
-                        // material, so inside surfaces look different.
-                        mv3d.Children.Add(new ModelVisual3D { Content = new GeometryModel3D(merged, Materials.White) { BackMaterial = Materials.ToothNormal } });
-                    }
-
+                    triangles = ligne.Remove(0, "<Face triangles=\"".Length);
+                    // The closing marker must be a space, quote, space, slash and bracket
+                    // exactly; otherwise IndexOf returns -1 and Remove throws.
+                    triangles = triangles.Remove(triangles.IndexOf(" \" />", StringComparison.Ordinal));
                 }
-            }
-            catch (Exception)
-            {
-                throw;
+
+                if (ligne.StartsWith("<Positions>"))
+                {
+                    positions = ligne.Remove(0, "<Positions>".Length);
+                    positions = positions.Remove(positions.IndexOf(" </Positions>", StringComparison.Ordinal));
+                }
+
+
+                // The Normals line ends a mesh, so it must come after its Face and Positions
+                // lines; otherwise the values left from the previous mesh are reused.
+                if (ligne.StartsWith("<Normals>"))
+                {
+                    normals = ligne.Remove(0, "<Normals>".Length);
+                    normals = normals.Remove(normals.IndexOf(" </Normals>", StringComparison.Ordinal));
+
+                    MeshGeometry3D merged = ReadGeometry3D(triangles, positions, normals);
+
+                    // Front faces get the white material and back faces get the second
+                    // material, so inside surfaces look different.
+                    mv3d.Children.Add(new ModelVisual3D { Content = new GeometryModel3D(merged, Materials.White) { BackMaterial = Materials.ToothNormal } });
+                }
+
             }
 
             sr.Close();
