@@ -51,7 +51,7 @@ public partial class TrajectoryEditorControl : ThemedUserControl
     /// Parameterless path for the XAML designer; every service is null, so the interpolated path
     /// and planner steps are skipped.
     /// </summary>
-    public TrajectoryEditorControl() : this(new TrajectoryEditorViewModel(null, null, null, null, null, null, null, null, null, null, null), null!, null!)
+    public TrajectoryEditorControl() : this(new TrajectoryEditorViewModel(null, null, null, null, null, null, null, null, null, null, null), null, null)
     {
     }
 
